@@ -133,7 +133,7 @@ namespace CALLATIA.ClipGenerator.Engine
                                     variablesMarker = markerMatch.Groups[1].Value;
                                     macroMarker = markerMatch.Groups[2].Value;
                                     macroOptionMarker = markerMatch.Groups[3].Value;
-                                    Replace(variable, cnt, replaceString, li, content, htmlEncode, outputEncoding, ci, slotObjectTypeID, variablesMarker, macroMarker, macroOptionMarker);
+                                    content = Replace(variable, cnt, replaceString, li, content, htmlEncode, outputEncoding, ci, slotObjectTypeID, variablesMarker, macroMarker, macroOptionMarker);
                                     variablesMarker = oldm;
                                     macroMarker = olda;
                                     macroOptionMarker = oldo;
@@ -1024,11 +1024,11 @@ namespace CALLATIA.ClipGenerator.Engine
                     l = l.Length == 5 ? l.Substring(0, 3) + l.Substring(3, 2).ToUpper() : lDef;
                     try
                     {
-                        replacestring = date.ToString(format, new CultureInfo(l));
+                        replacestring = String.Format(new CultureInfo(l), format, date);
                     }
                     catch
                     {
-                        replacestring = date.ToString(s, new CultureInfo(lDef));
+                        replacestring = String.Format(new CultureInfo(lDef), s, date);
                     }
                     template = reg.Replace(template, replacestring, 1);
                 }
@@ -1632,7 +1632,7 @@ namespace CALLATIA.ClipGenerator.Engine
         {
             VariablesExtractionResult result = new()
             {
-                VariablesPerSlot = variablesPerSlot ?? new Dictionary<int, IList<string>>()
+                VariablesPerSlot = variablesPerSlot ??= new Dictionary<int, IList<string>>()
             };
 
 

@@ -64,7 +64,7 @@ namespace CALLATIA.ClipGenerator.Engine
 			<response>{2}</response>
 		</clipResult>";
 
-		public callContext Context { get; set; } = null!;
+		public callContext Context { get; set; } = callContext.Editor;
 
 		public bool SkipGetData { get; set; } = false;
 
