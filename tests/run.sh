@@ -5,7 +5,7 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 
 if ! command -v pg_ctlcluster >/dev/null; then
-    apt-get update && apt-get install -y postgresql
+    apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y postgresql
 fi
 pg_lsclusters -h | while read -r version cluster port status rest; do
     [ "$status" = online ] || pg_ctlcluster "$version" "$cluster" start

@@ -23,7 +23,7 @@ namespace CALLATIA.ClipGenerator.Engine
             this.resultLimit = resultLimit;
             this.slotMarkerState = slotMarkerState;
             this.slotMarkerOption = slotMarkerOption;
-            this.distributedTokenValuesByTokenTag = distributedTokenValuesByTokenTag ?? new Dictionary<string, IList<string>>();
+            this.distributedTokenValuesByTokenTag = distributedTokenValuesByTokenTag;
             this.variablesParser = variablesParser;
         }
 

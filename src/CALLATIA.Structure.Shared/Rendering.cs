@@ -106,6 +106,6 @@ namespace CALLATIA.Structure.Shared.Rendering
         public IDictionary<int, IList<string>> VariablesPerSlot { get; set; } = new Dictionary<int, IList<string>>();
         public IDictionary<int, IList<string>> ImageVariablesPerSlot { get; set; }
         /// <summary>The values of each distributed dynamic token, one a slot, by the token's tag.</summary>
-        public IDictionary<string, IList<string>> DistributedDynamicTokenValuesByTokenTag { get; set; }
+        public IDictionary<string, IList<string>> DistributedDynamicTokenValuesByTokenTag { get; set; } = new Dictionary<string, IList<string>>();
     }
 }

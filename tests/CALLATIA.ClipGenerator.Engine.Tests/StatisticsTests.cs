@@ -16,7 +16,7 @@ namespace CALLATIA.ClipGenerator.Engine.Tests
     {
         private readonly List<LogEvent> events = new List<LogEvent>();
 
-        public void Emit(LogEvent logEvent)
+        void ILogEventSink.Emit(LogEvent logEvent)
         {
             if (logEvent.MessageTemplate.Text.StartsWith("Logging stats")) events.Add(logEvent);
         }

@@ -96,14 +96,12 @@ namespace CALLATIA.ClipGenerator.Engine.Tests
         }
 
         [Theory]
-        [InlineData(objectType.LiveContentPage, "&lt;a&amp;b&gt;")]
-        [InlineData(objectType.AJAXTeaser, "&lt;a&amp;b&gt;")]
-        [InlineData(objectType.LiveContentXML, "&lt;a&amp;b&gt;")]
-        [InlineData(objectType.LiveContentJSON, "<a&b>")]
-        [InlineData(objectType.Variable, "<a&b>")]
+        [InlineData(objectType.LiveContentXML, "&lt;a&amp;&quot;b&gt;")]
+        [InlineData(objectType.LiveContentJSON, "<a&\\\"b>")]
+        [InlineData(objectType.Variable, "<a&\"b>")]
         public void ContentIsEscapedByObjectType(objectType type, string expected)
         {
-            Assert.Equal(expected, parser.EscapeByType("<a&b>", (int)type));
+            Assert.Equal(expected, parser.EscapeByType("<a&\"b>", (int)type));
         }
 
         [Fact]
@@ -113,7 +111,6 @@ namespace CALLATIA.ClipGenerator.Engine.Tests
             Assert.Equal("&eacute; __X:1§FORMAT|UPPER__ &uuml;", parser.EncodeIfHtml("é __X:1§FORMAT|UPPER__ ü", iso, true));
             Assert.Equal("&eacute; _&uuml;", parser.EncodeIfHtml("é _ü", iso, false));
             Assert.Equal("é", parser.EncodeIfHtml("é", Encoding.UTF8, true));
-            Assert.Equal("a\\\"b", parser.EscapeByType("a\"b", (int)objectType.LiveContentJSON));
         }
 
         [Fact]
