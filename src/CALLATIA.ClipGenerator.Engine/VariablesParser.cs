@@ -335,6 +335,7 @@ namespace CALLATIA.ClipGenerator.Engine
                                 if (m.Groups[1].Success)
                                 {
                                     replaceString = Replace("VAR", -1, replaceString, tpl, false, outputEncoding, ci, slotObjectTypeID, null, null, null);
+                                    break; // one Replace fills every --VAR-- of the template
                                 }
                             }
                         }
@@ -468,7 +469,7 @@ namespace CALLATIA.ClipGenerator.Engine
                                                     break;
                                                 case "2": // doubles the decimal point character!:
                                                     replaceString = d.ToString("c", ci.NumberFormat);
-                                                    replaceString = Regex.Replace(replaceString, @"([\d+\,\.])+", "$1" + ci.NumberFormat.CurrencyDecimalSeparator + "-");
+                                                    replaceString = Regex.Replace(replaceString, @"([\d+\,\.]+)", "$1" + ci.NumberFormat.CurrencyDecimalSeparator + "-");
                                                     break;
                                                 default:
                                                     replaceString = d.ToString("c", ci.NumberFormat);
@@ -780,7 +781,7 @@ namespace CALLATIA.ClipGenerator.Engine
 
                             case "JSON":
                                 var r = JsonConvert.ToString(replaceString);
-                                replaceString = r.Trim(new char[] { '"' });
+                                replaceString = r.Substring(1, r.Length - 2);
                                 break;
                         }
                         break;
@@ -804,7 +805,7 @@ namespace CALLATIA.ClipGenerator.Engine
                                 break;
 
                             case "BASE64":
-                                replaceString = System.Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(replaceString));
+                                replaceString = System.Convert.ToBase64String(outputEncoding.GetBytes(replaceString));
                                 break;
                         }
                         break;
@@ -1205,7 +1206,7 @@ namespace CALLATIA.ClipGenerator.Engine
                                 }
                         }
 
-                        template = reg.Replace(template, replacement, 1);
+                        template = template.Replace(matchesList[i].Value, replacement);
                     }
                     else if (targetSelectorValue == "CNAME")
                     {
@@ -1226,11 +1227,11 @@ namespace CALLATIA.ClipGenerator.Engine
                                 break;
 
                             case "BASE64":
-                                replacement = SecurityElement.Escape(System.Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(replacement)));
+                                replacement = SecurityElement.Escape(System.Convert.ToBase64String(OutputEncoding.GetBytes(replacement)));
                                 break;
                         }
 
-                        template = reg.Replace(template, replacement, 1);
+                        template = template.Replace(matchesList[i].Value, replacement);
                     }
                 }
             }
@@ -1277,7 +1278,7 @@ namespace CALLATIA.ClipGenerator.Engine
                     Match fallback = notEmptyReg.Match(m.Groups[1].ToString());
                     if (fallback.Success)
                     {
-                        content = reg.Replace(content, fallback.Groups[1].ToString(), 1);
+                        content = content.Replace(m.Value, fallback.Groups[1].ToString());
                     }
                     else if (removeUnmatchedVariables)
                     {
@@ -1337,7 +1338,7 @@ namespace CALLATIA.ClipGenerator.Engine
                         {
                         }
                     }
-                    return reg.Replace(content, Convert.ToString(o), 1);
+                    content = reg.Replace(content, Convert.ToString(o), 1);
                 }
             }
             catch (Exception ex)
@@ -1533,6 +1534,7 @@ namespace CALLATIA.ClipGenerator.Engine
 
                                     case "ignorelevels":
                                         replacestring = Regex.Replace(channel.TreePath, @"^(\/?)" + String.Concat(Enumerable.Repeat(@"[^\/]+?\/", Convert.ToInt32(M2["ignorelevels"]))) + "(.*)$", "$1$2");
+                                        handled = true;
                                         continue;
 
                                     case "format":
@@ -1542,7 +1544,8 @@ namespace CALLATIA.ClipGenerator.Engine
                                         continue;
 
                                     case "lowercase":
-                                        replacestring = replacestring.ToLower();
+                                        replacestring = (handled ? replacestring : channel.TreePath).ToLower();
+                                        handled = true;
                                         continue;
 
                                     default:

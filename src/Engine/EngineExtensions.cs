@@ -296,7 +296,7 @@ namespace CALLATIA.ClipGenerator.Engine
 
             if (isSlotDataDump)                             //Finishes the dataDump by embedding it in the master template
                 {
-                result = Regex.Replace(result, $"__SLMRK:{slotNr}[§_].*__/SLMRK:{slotNr}__", dataDumpTemplateStart + string.Join(string.Empty, engine.DataDumpExpandedVSlots.Values) + dataDumpTemplateEnd, RegexOptions.Singleline | RegexOptions.IgnoreCase);
+                result = Regex.Replace(result, $"__SLMRK:{slotNr}[§_].*__/SLMRK:{slotNr}__", StringFx.RegexEscapeReplacement(dataDumpTemplateStart + string.Join(string.Empty, engine.DataDumpExpandedVSlots.Values) + dataDumpTemplateEnd), RegexOptions.Singleline | RegexOptions.IgnoreCase);
                 }
             return result;
             }

@@ -58,11 +58,11 @@ namespace CALLATIA.ClipGenerator.Engine.Tests
         {
             var configuration = Caller.Configuration(DataDumpSlot, dataDump: true);
             configuration.TemplateProperties.DistributedDynamicTokenValuesByTokenTag = new Dictionary<string, IList<string>> { ["[DDT]"] = new[] { "x", "y", "z" } };
-            var engine = Caller.Engine(Caller.Items("A", "B", "C"), configuration);
+            var engine = Caller.Engine(Caller.Items("A", "B $0.99", "C"), configuration);
             await Caller.RenderAsync(engine, new Clip());
 
             Assert.Equal("__SLMRK:1§DATADUMP|true__<li>A 1 x</li>__/SLMRK:1__" +
-                         "__SLMRK:2§DATADUMP|true__<li>B 2 y</li>__/SLMRK:2__" +
+                         "__SLMRK:2§DATADUMP|true__<li>B $0.99 2 y</li>__/SLMRK:2__" +
                          "__SLMRK:3§DATADUMP|true__<li>C 3 z</li>__/SLMRK:3__",
                          await engine.ApplyDataAsync(DataDumpSlot, 1, 0, callContext.publishing));
 

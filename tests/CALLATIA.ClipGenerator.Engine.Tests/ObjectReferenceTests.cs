@@ -42,6 +42,8 @@ namespace CALLATIA.ClipGenerator.Engine.Tests
 
             Assert.Equal("index.html news/sports news/sports/index.html News & Sports News+%26+Sports",
                 await ReplaceAsync($"{reference}§output-name__ {reference}§output-path__ {reference}§output-url|relative__ {reference}§cname__ __CALLATIA-REF:1§OBJ|CHANNEL§PROPERTY|CNAME§encode|url__"));
+            Assert.Equal("__CALLATIA-REF:1§OBJ|CHANNEL§PROPERTY|ONAME__ index.html TcO8bGxlcg==",
+                await ReplaceAsync($"__CALLATIA-REF:1§OBJ|CHANNEL§PROPERTY|ONAME__ {reference}§output-name__ __CALLATIA-REF:1§OBJ|CHANNEL§PROPERTY|CNAME§encode|base64__", new Channel { ChannelName = "Müller" }));
         }
 
         [Theory]

@@ -37,7 +37,7 @@ namespace CALLATIA.ClipGenerator.Engine.Tests
 
             Assert.Equal("a none b", parser.ReplaceFailedVariable("X", "X", 1, "", "a __X:1§ISEMPTY|none__ b", false, 0));
             Assert.Equal("a  b", parser.ReplaceFailedVariable("X", "X", 1, "", "a __X:1__ b", false, 0));
-            Assert.Equal("none __YZ:2__", parser.ReplaceFailedVariables("__XY:1§ISEMPTY|none__ __YZ:2__", null, true));
+            Assert.Equal("__XY:1__ none __YZ:2__", parser.ReplaceFailedVariables("__XY:1__ __XY:1§ISEMPTY|none__ __YZ:2__", null, true));
 
             var result = parser.RemoveFailedSlots("__SLMRK:1__a __XY:1__ __/SLMRK:1____SLMRK:2__b __XY:2__ __/SLMRK:2____SLMRK:3__c__/SLMRK:3__");
             Assert.Equal(("__SLMRK:1__a __XY:1__ __/SLMRK:1____SLMRK:3__c__/SLMRK:3__", 1, true), (result.Content, result.ReplacementCount, result.IsSuccess));
@@ -65,7 +65,7 @@ namespace CALLATIA.ClipGenerator.Engine.Tests
         {
             Assert.Equal("3 of 3", parser.ReplaceSlotCount(3, "__SLOT-CNT:1__ of __SLOT-CNT__"));
             Assert.Equal("2 __SLOT-ID:3__", parser.ReplaceID("", 2, "__SLOT-ID:2__ __SLOT-ID:3__"));
-            Assert.Equal("12", parser.ReplaceID("", 2, "__SLOT-ID:2§OFFSET|+10__"));
+            Assert.Equal("12 2", parser.ReplaceID("", 2, "__SLOT-ID:2§OFFSET|+10__ __SLOT-ID:2__"));
         }
 
         [Theory]
@@ -73,16 +73,18 @@ namespace CALLATIA.ClipGenerator.Engine.Tests
         [InlineData("__CNAME§lowercase§removebrackets__", "news-sports-daily")]
         [InlineData("__ONAME__ __OPATH__ __PPATH__ __RPATH__", "index.html news/sports news /")]
         [InlineData("__ONAME§removeextension__", "index")]
-        [InlineData("__PATH__ __DISTRIBUTIONSETID__", "/root/news/sports/ 7")]
-        [InlineData("__PATH§ignorelevels=1§format=/__", "/news/sports/")]
-        [InlineData("__PATH§format=-__", "root-news-sports")]
+        [InlineData("__PATH__ __DISTRIBUTIONSETID__", "/root/News/sports/ 7")]
+        [InlineData("__PATH§ignorelevels=1§format=/__", "/News/sports/")]
+        [InlineData("__PATH§ignorelevels=1__", "/News/sports/")]
+        [InlineData("__PATH§lowercase__", "/root/news/sports/")]
+        [InlineData("__PATH§format=-__", "root-News-sports")]
         [InlineData("__RANDOM§execute=onchannelchangeonly§format__", "__RANDOM§execute=onchannelchangeonly§format__")]
         public void OutputNameAndPathVariablesAreReplaced(string content, string expected)
         {
             var channel = new Channel
             {
                 ChannelName = "News &amp; Sports (Daily)", OutputName = "index.html", OutputPath = "news/sports", ParentChannelOutputPath = "news",
-                RootChannelOutputPath = "/", TreePath = "/root/news/sports/", RenderResult = { HasContentChanged = false }
+                RootChannelOutputPath = "/", TreePath = "/root/News/sports/", RenderResult = { HasContentChanged = false }
             };
             Assert.Equal(expected, parser.ReplaceVariablesInOutputNameAndPath(channel, content, 7));
         }
