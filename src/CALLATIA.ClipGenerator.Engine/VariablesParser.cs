@@ -107,8 +107,8 @@ namespace CALLATIA.ClipGenerator.Engine
                 // Process matches:
                 foreach (Match m in regMacro.Matches(content))
                 {
-                    string s = replaceString;
-                    List<string> li = (replacestringList == null ? new List<string>() : new List<string>(replacestringList));
+                    string replacement = replaceString;
+                    List<string> replaceList = (replacestringList == null ? new List<string>() : new List<string>(replacestringList));
                     var isTrimPerformed = false;
                     var variableString = m.Groups[0].Value;
                     var macroString = m.Groups[2].Value;
@@ -127,30 +127,30 @@ namespace CALLATIA.ClipGenerator.Engine
                                 {
                                     // remove macro from variable and re-render everything:
                                     content = new Regex("(" + escapedVariableName + (count ? string.Empty : ":" + Convert.ToString(cnt)) + ")" + @"\" + macroMarker + String.Format(@"{0}\{1}(.{{0,2}})\{1}(.)\{1}(.)", "MARKERS", macroOptionMarker)).Replace(content, "$1");
-                                    var oldm = variablesMarker;
-                                    var olda = macroMarker;
-                                    var oldo = macroOptionMarker;
+                                    var oldVariablesMarker = variablesMarker;
+                                    var oldMacroMarker = macroMarker;
+                                    var oldMacroOptionMarker = macroOptionMarker;
                                     variablesMarker = markerMatch.Groups[1].Value;
                                     macroMarker = markerMatch.Groups[2].Value;
                                     macroOptionMarker = markerMatch.Groups[3].Value;
-                                    content = Replace(variable, cnt, replaceString, li, content, htmlEncode, outputEncoding, ci, slotObjectTypeID, variablesMarker, macroMarker, macroOptionMarker);
-                                    variablesMarker = oldm;
-                                    macroMarker = olda;
-                                    macroOptionMarker = oldo;
-                                    return Replace(variable, cnt, replaceString, li, content, htmlEncode, outputEncoding, ci, slotObjectTypeID, variablesMarker, macroMarker, macroOptionMarker);
+                                    content = Replace(variable, cnt, replaceString, replaceList, content, htmlEncode, outputEncoding, ci, slotObjectTypeID, variablesMarker, macroMarker, macroOptionMarker);
+                                    variablesMarker = oldVariablesMarker;
+                                    macroMarker = oldMacroMarker;
+                                    macroOptionMarker = oldMacroOptionMarker;
+                                    return Replace(variable, cnt, replaceString, replaceList, content, htmlEncode, outputEncoding, ci, slotObjectTypeID, variablesMarker, macroMarker, macroOptionMarker);
                                 }
                             }
 
                             // Macroargs here ($TRIM|XXX|123):
-                            var mAry = macroAry[p].Split(Convert.ToChar(macroOptionMarker));
-                            var macroResult = HandleMacro(mAry, regMacroTmpl, outputEncoding, ci, slotObjectTypeID, li, isTrimPerformed, s);
-                            s = macroResult.Content;
+                            var macroParams = macroAry[p].Split(Convert.ToChar(macroOptionMarker));
+                            var macroResult = HandleMacro(macroParams, regMacroTmpl, outputEncoding, ci, slotObjectTypeID, replaceList, isTrimPerformed, replacement);
+                            replacement = macroResult.Content;
                             isTrimPerformed = macroResult.IsTrimPerformed;
                         }
                     }
                     // escape var replacements and replace $string on first occurrence:
-                    string sEscaped = syntax.StringFx.RegexEscapeReplacement(s);
-                    content = regMacro.Replace(content, sEscaped, 1);
+                    string escapedReplacement = syntax.StringFx.RegexEscapeReplacement(replacement);
+                    content = regMacro.Replace(content, escapedReplacement, 1);
                 }
             }
             catch (Exception ex)
@@ -245,7 +245,7 @@ namespace CALLATIA.ClipGenerator.Engine
                 /* $LANG */
                 case "LANG":
                     {
-                        var l = macroParams[1].ToLower();
+                        var label = macroParams[1].ToLower();
                         string lang = macroParams[2];
                         if (lang.Length != 5)
                         {
@@ -257,9 +257,9 @@ namespace CALLATIA.ClipGenerator.Engine
                         }
                         var dictCache = AppSettingsCache.GetDictionaryAsync<string, string, string>("dictLangUserDefined").GetAwaiter();
                         var dictLangUserDefined = dictCache.GetResult();
-                        if (dictLangUserDefined.ContainsKey(lang) && dictLangUserDefined[lang].ContainsKey(l))
+                        if (dictLangUserDefined.ContainsKey(lang) && dictLangUserDefined[lang].ContainsKey(label))
                         {
-                            replaceString = dictLangUserDefined[lang][l];
+                            replaceString = dictLangUserDefined[lang][label];
                         }
 
                         break;
@@ -379,9 +379,9 @@ namespace CALLATIA.ClipGenerator.Engine
                         if (string.IsNullOrEmpty(parameter))
                             break;
 
-                        string n = "de-DE";
+                        string defaultCulture = "de-DE";
                         var format = macroParams.Length > 1 ? macroParams[1] : string.Empty;
-                        var cultureInfo = new CultureInfo(macroParams.Length > 2 ? macroParams[2].Length == 5 ? macroParams[2].Substring(0, 3) + macroParams[2].Substring(3, 2).ToUpper() : n : n);
+                        var cultureInfo = new CultureInfo(macroParams.Length > 2 ? macroParams[2].Length == 5 ? macroParams[2].Substring(0, 3) + macroParams[2].Substring(3, 2).ToUpper() : defaultCulture : defaultCulture);
                         if (format == string.Empty)
                             break;
 
@@ -457,7 +457,7 @@ namespace CALLATIA.ClipGenerator.Engine
                                 {
                                     try
                                     {
-                                        double d = Convert.ToDouble(replaceString, ci);
+                                        double amount = Convert.ToDouble(replaceString, ci);
                                         format = Regex.Replace(format, "^.*\\{", "{");
                                         Match m = Regex.Match(format, "^{0:T(\\d+)");
                                         if (m.Success)
@@ -465,20 +465,20 @@ namespace CALLATIA.ClipGenerator.Engine
                                             switch (Convert.ToString(m.Groups[1].Value))
                                             {
                                                 case "1":
-                                                    replaceString = d.ToString("c", ci.NumberFormat);
+                                                    replaceString = amount.ToString("c", ci.NumberFormat);
                                                     break;
                                                 case "2": // doubles the decimal point character!:
-                                                    replaceString = d.ToString("c", ci.NumberFormat);
+                                                    replaceString = amount.ToString("c", ci.NumberFormat);
                                                     replaceString = Regex.Replace(replaceString, @"([\d+\,\.]+)", "$1" + ci.NumberFormat.CurrencyDecimalSeparator + "-");
                                                     break;
                                                 default:
-                                                    replaceString = d.ToString("c", ci.NumberFormat);
+                                                    replaceString = amount.ToString("c", ci.NumberFormat);
                                                     break;
                                             }
                                         }
                                         else
                                         {
-                                            replaceString = d.ToString("c", ci.NumberFormat);
+                                            replaceString = amount.ToString("c", ci.NumberFormat);
                                         }
                                     }
                                     catch
@@ -492,30 +492,30 @@ namespace CALLATIA.ClipGenerator.Engine
                                     {
                                         if (Regex.IsMatch(format, "^DATE", RegexOptions.IgnoreCase))
                                         {
-                                            DateTime now;
+                                            DateTime date;
                                             // can be often of the form 1430389200 -> timestamps does not parse here, so switch to this approach here in strict manner:
                                             if (replaceString.Length == 10 && Regex.IsMatch(replaceString, @"^\d{10}$"))
                                             {
-                                                now = DateFx.GetDateFromUnixTime(Double.Parse(replaceString, CultureInfo.InvariantCulture));
+                                                date = DateFx.GetDateFromUnixTime(Double.Parse(replaceString, CultureInfo.InvariantCulture));
                                             }
                                             else if (replaceString.Length < 3 && Regex.IsMatch(replaceString, @"^\d{1,2}$")) // <-- added 1 digit support to handle values like HH in context of $FORMAT!
                                             {
-                                                now = DateTime.Now;
+                                                date = DateTime.Now;
                                             }
                                             else
                                             {
-                                                now = Convert.ToDateTime(replaceString, cultureInfo);
+                                                date = Convert.ToDateTime(replaceString, cultureInfo);
                                             }
 
-                                            Match M = Regex.Match(format, @"[:#]?CALC:(\w+):(\w+):?(\w+)?:?([-\w]+)?", RegexOptions.IgnoreCase);
-                                            if (M.Success)
+                                            Match calcMatch = Regex.Match(format, @"[:#]?CALC:(\w+):(\w+):?(\w+)?:?([-\w]+)?", RegexOptions.IgnoreCase);
+                                            if (calcMatch.Success)
                                             {
-                                                string timeValue = M.Groups[1].Value.ToLower();
-                                                string calcMode = M.Groups[2].Value.ToLower();
+                                                string timeValue = calcMatch.Groups[1].Value.ToLower();
+                                                string calcMode = calcMatch.Groups[2].Value.ToLower();
                                                 int delta = 0;
                                                 int dDays = 0;
                                                 int dHours = 0;
-                                                TimeSpan diff = (calcMode == "to" ? now - DateTime.Now : DateTime.Now - now);
+                                                TimeSpan diff = (calcMode == "to" ? date - DateTime.Now : DateTime.Now - date);
                                                 switch (timeValue)
                                                 {
                                                     case "weeks":
@@ -544,13 +544,13 @@ namespace CALLATIA.ClipGenerator.Engine
                                                 if (dDays < 0) dDays = 0;
                                                 if (dHours < 0) dHours = 0;
                                                 if (delta < 0) delta = 0;
-                                                if (M.Groups[3].Success)
+                                                if (calcMatch.Groups[3].Success)
                                                 {
-                                                    if (M.Groups[3].Value.ToLower() == "label" && M.Groups[4].Success)
+                                                    if (calcMatch.Groups[3].Value.ToLower() == "label" && calcMatch.Groups[4].Success)
                                                     {
                                                         var dictCache = AppSettingsCache.GetDictionaryAsync<string, string, string>("dictLang").GetAwaiter();
                                                         IDictionary<string, Dictionary<string, string>> dictLang = dictCache.GetResult();
-                                                        string lang = M.Groups[4].Value;
+                                                        string lang = calcMatch.Groups[4].Value;
                                                         if (timeValue == "weeks")
                                                         {
                                                             if (dDays % 7 == 0)
@@ -576,46 +576,46 @@ namespace CALLATIA.ClipGenerator.Engine
                                             else
                                             {
                                                 format = Regex.Replace(format, "^.*\\{", "{");
-                                                replaceString = String.Format(cultureInfo, format, now);
+                                                replaceString = String.Format(cultureInfo, format, date);
                                             }
                                         }
                                         else
                                         {
-                                            double s = Convert.ToDouble(replaceString, cultureInfo);
+                                            double number = Convert.ToDouble(replaceString, cultureInfo);
                                             if (Regex.IsMatch(format, "^INT", RegexOptions.IgnoreCase))
                                             {
-                                                replaceString = Convert.ToString((int)Math.Ceiling(s));
+                                                replaceString = Convert.ToString((int)Math.Ceiling(number));
                                             }
                                             else
                                             {
                                                 format = Regex.Replace(format, "^.*\\{", "{");
-                                                Match M = Regex.Match(format, @"^{0:([*/+-])(\d+)");
-                                                if (M.Success)
+                                                Match operationMatch = Regex.Match(format, @"^{0:([*/+-])(\d+)");
+                                                if (operationMatch.Success)
                                                 {
-                                                    double coefficient = Convert.ToDouble(M.Groups[2].Value, M.Groups[2].Value.Contains(".") ? new CultureInfo("en-US") : new CultureInfo("de-DE"));
-                                                    string operation = M.Groups[1].Value;
+                                                    double coefficient = Convert.ToDouble(operationMatch.Groups[2].Value, operationMatch.Groups[2].Value.Contains(".") ? new CultureInfo("en-US") : new CultureInfo("de-DE"));
+                                                    string operation = operationMatch.Groups[1].Value;
                                                     switch (operation)
                                                     {
                                                         case "*":
-                                                            replaceString = Convert.ToString(s * coefficient, cultureInfo);
+                                                            replaceString = Convert.ToString(number * coefficient, cultureInfo);
                                                             break;
 
                                                         case "/":
-                                                            replaceString = coefficient != 0 ? Convert.ToString(s / coefficient, cultureInfo) : "0";
+                                                            replaceString = coefficient != 0 ? Convert.ToString(number / coefficient, cultureInfo) : "0";
                                                             break;
 
                                                         case "+":
-                                                            replaceString = Convert.ToString(s + coefficient, cultureInfo);
+                                                            replaceString = Convert.ToString(number + coefficient, cultureInfo);
                                                             break;
 
                                                         case "-":
-                                                            replaceString = Convert.ToString(s - coefficient, cultureInfo);
+                                                            replaceString = Convert.ToString(number - coefficient, cultureInfo);
                                                             break;
                                                     }
                                                 }
                                                 else
                                                 {
-                                                    replaceString = String.Format(cultureInfo, format, s);
+                                                    replaceString = String.Format(cultureInfo, format, number);
                                                 }
                                             }
                                         }
@@ -993,24 +993,24 @@ namespace CALLATIA.ClipGenerator.Engine
 
         public RemoveFailedSlotsResult RemoveFailedSlots(string template)
         {
-            RemoveFailedSlotsResult _res = new();
+            RemoveFailedSlotsResult result = new();
             var matchCount = 0;
-            _res.Content = Regex.Replace(template, @"__SLMRK:([2-9]|\d{2,3}).*?__.*?__[^_][a-zA-Z0-9_\-]+:\d+.*?__/SLMRK:\1__",
+            result.Content = Regex.Replace(template, @"__SLMRK:([2-9]|\d{2,3}).*?__.*?__[^_][a-zA-Z0-9_\-]+:\d+.*?__/SLMRK:\1__",
                 match =>
                 {
                     ++matchCount;
                     return string.Empty;
                 }, RegexOptions.Singleline);
-            _res.ReplacementCount = matchCount;
-            _res.IsSuccess = (matchCount > 0);
-            return _res;
+            result.ReplacementCount = matchCount;
+            result.IsSuccess = (matchCount > 0);
+            return result;
         }
 
         public string ReplaceDate(DateTime date, string template)
         {
             Regex reg = new Regex(@"__RENDERDATE(?:\:\d+)?(?:[\§\$]?FORMAT\|(.+?)(\|[^_]+?)?)?__", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-            string s = "{0:dd.MM.yyyy HH:mm:ss}";
-            string lDef = @"de-DE";
+            string defaultFormat = "{0:dd.MM.yyyy HH:mm:ss}";
+            string defaultCulture = @"de-DE";
             var delimiters = new char[] { '|' };
             try
             {
@@ -1019,17 +1019,17 @@ namespace CALLATIA.ClipGenerator.Engine
                 {
                     string replacestring = string.Empty;
                     string format = mc[i].Groups[1].Value;
-                    format = String.IsNullOrEmpty(format) ? s : Regex.Replace(format, "^.*\\{", "{");
-                    string l = mc[i].Groups[2].Value;
-                    l = l.TrimStart(delimiters);
-                    l = l.Length == 5 ? l.Substring(0, 3) + l.Substring(3, 2).ToUpper() : lDef;
+                    format = String.IsNullOrEmpty(format) ? defaultFormat : Regex.Replace(format, "^.*\\{", "{");
+                    string culture = mc[i].Groups[2].Value;
+                    culture = culture.TrimStart(delimiters);
+                    culture = culture.Length == 5 ? culture.Substring(0, 3) + culture.Substring(3, 2).ToUpper() : defaultCulture;
                     try
                     {
-                        replacestring = String.Format(new CultureInfo(l), format, date);
+                        replacestring = String.Format(new CultureInfo(culture), format, date);
                     }
                     catch
                     {
-                        replacestring = String.Format(new CultureInfo(lDef), s, date);
+                        replacestring = String.Format(new CultureInfo(defaultCulture), defaultFormat, date);
                     }
                     template = reg.Replace(template, replacestring, 1);
                 }
@@ -1071,7 +1071,7 @@ namespace CALLATIA.ClipGenerator.Engine
             var regPattern = @"__CALLATIA-REF(?:\:\d+)?(?:[\§\$](OBJ)\|(CHANNEL)[\§\$](ID|PROPERTY)\|([\dA-Z]+?)(?:[\§\$]([\w-]+?)(?:\|(\w+))?)?)?__";
             Regex reg = new Regex(regPattern, RegexOptions.IgnoreCase | RegexOptions.Singleline);
             var delimiters = new char[] { '|' };
-            string _sqlGetOutputMetaCmd = null;
+            string sqlGetOutputMetaCmd = null;
             string dbSchema = dataSourceRegistry.GetDbSchema();
             try
             {
@@ -1126,7 +1126,7 @@ namespace CALLATIA.ClipGenerator.Engine
                                     }
                                     else
                                     {
-                                        _sqlGetOutputMetaCmd = $@"
+                                        sqlGetOutputMetaCmd = $@"
 					                    SELECT
 						                    ""outputPath"",
 						                    ""outputName""
@@ -1136,11 +1136,11 @@ namespace CALLATIA.ClipGenerator.Engine
 						                    ""{targetSelector}"" = @targetSelectorValue
                                 ";
 
-                                        var __qres = await SqlCmd.QueryAsDictionaryListAsync<string, string>(dataSourceRegistry, null, _sqlGetOutputMetaCmd, new { targetSelectorValue });
-                                        foreach (var _res in __qres)
+                                        var rows = await SqlCmd.QueryAsDictionaryListAsync<string, string>(dataSourceRegistry, null, sqlGetOutputMetaCmd, new { targetSelectorValue });
+                                        foreach (var row in rows)
                                         {
-                                            outputPath = _res["outputPath"];
-                                            outputName = _res["outputName"];
+                                            outputPath = row["outputPath"];
+                                            outputName = row["outputName"];
                                         }
                                         ObjectReferenceRepository.Cache.SetIfNotPresent(targetSelectorValue,
                                                 new Dictionary<string, string>() { { "outputPath", outputPath }, { "outputName", outputName } });
@@ -1255,12 +1255,12 @@ namespace CALLATIA.ClipGenerator.Engine
                 variablesPerSlot = new Dictionary<int, IList<string>>();
                 ExtractVariables(content, null, -1, new List<string> { }, variablesPerSlot, false);
             }
-            foreach (var _item in variablesPerSlot)
+            foreach (var slotVariables in variablesPerSlot)
             {
-                var k = _item.Key;
-                foreach (var _v in _item.Value)
+                var slotNr = slotVariables.Key;
+                foreach (var variable in slotVariables.Value)
                 {
-                    content = ReplaceFailedVariable(_v, String.Empty, k, String.Empty, content, false, (int)objectType.Variable, false);
+                    content = ReplaceFailedVariable(variable, String.Empty, slotNr, String.Empty, content, false, (int)objectType.Variable, false);
                 }
             }
             return content;
@@ -1300,13 +1300,13 @@ namespace CALLATIA.ClipGenerator.Engine
             List<string> variables = new List<string>();
             if (variablesFull != null && variablesFull.Any())
             {
-                foreach (var u in variablesFull)
+                foreach (var variableFull in variablesFull)
                 {
-                    var us = u.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
-                    foreach (var _u in us)
+                    var isolatedVariables = variableFull.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
+                    foreach (var isolatedVariable in isolatedVariables)
                     {
-                        if (!variables.Contains(_u))
-                            variables.Add(_u);
+                        if (!variables.Contains(isolatedVariable))
+                            variables.Add(isolatedVariable);
                     }
                 }
             }
@@ -1324,21 +1324,21 @@ namespace CALLATIA.ClipGenerator.Engine
             try
             {
                 MatchCollection mc = reg.Matches(content);
-                for (int u = 0; u < mc.Count; u++)
+                for (int i = 0; i < mc.Count; i++)
                 {
-                    var o = slotNr;
-                    if (mc[u].Groups[1].Success)
+                    var id = slotNr;
+                    if (mc[i].Groups[1].Success)
                     {
                         try
                         {
-                            var z = Convert.ToInt32(mc[u].Groups[1].ToString().Trim().TrimStart(new[] { '+' }));
-                            o = o + z;
+                            var offset = Convert.ToInt32(mc[i].Groups[1].ToString().Trim().TrimStart(new[] { '+' }));
+                            id = id + offset;
                         }
                         catch
                         {
                         }
                     }
-                    content = reg.Replace(content, Convert.ToString(o), 1);
+                    content = reg.Replace(content, Convert.ToString(id), 1);
                 }
             }
             catch (Exception ex)
@@ -1354,16 +1354,16 @@ namespace CALLATIA.ClipGenerator.Engine
 
             if (!string.IsNullOrEmpty(content))
             {
-                MatchCollection m2 = Regex.Matches(content, "__([^_]+?)(?:\\§([^_]+?))?__");
-                foreach (Match match2 in m2)
+                MatchCollection matches = Regex.Matches(content, "__([^_]+?)(?:\\§([^_]+?))?__");
+                foreach (Match match in matches)
                 {
                     string replacestring = string.Empty;
                     bool htmlReplace = true;
-                    var variable = match2.Groups[1].Success ? match2.Groups[1].Value.ToUpper() : String.Empty;
-                    Dictionary<string, string> M2 = new();
-                    if (match2.Groups[2].Success)
+                    var variable = match.Groups[1].Success ? match.Groups[1].Value.ToUpper() : String.Empty;
+                    Dictionary<string, string> options = new();
+                    if (match.Groups[2].Success)
                     {
-                        var parts = match2.Groups[2].Value.Split(new char[] { '§' }, StringSplitOptions.RemoveEmptyEntries);
+                        var parts = match.Groups[2].Value.Split(new char[] { '§' }, StringSplitOptions.RemoveEmptyEntries);
                         for (var h = 0; h < parts.Length; h++)
                         {
                             var part = parts[h];
@@ -1372,20 +1372,20 @@ namespace CALLATIA.ClipGenerator.Engine
                                 continue;
                             var key = pieces[0].ToLower();
                             var value = pieces.Length == 2 ? pieces[1] : string.Empty;
-                            if (!M2.ContainsKey(key))
-                                M2.Add(key, value);
+                            if (!options.ContainsKey(key))
+                                options.Add(key, value);
                         }
                     }
                     switch (variable)
                     {
                         case "TIMESTAMP":
                             var executed = false;
-                            foreach (var key in M2.Keys)
+                            foreach (var key in options.Keys)
                             {
                                 switch (key)
                                 {
                                     case "execute":
-                                        if (M2[key].ToLower() == "onchannelchangeonly" && channel != null && !channel.RenderResult.HasContentChanged)
+                                        if (options[key].ToLower() == "onchannelchangeonly" && channel != null && !channel.RenderResult.HasContentChanged)
                                         {
                                             htmlReplace = false;
                                             continue;
@@ -1393,7 +1393,7 @@ namespace CALLATIA.ClipGenerator.Engine
                                         continue;
 
                                     case "format":
-                                        replacestring = now.ToString(M2[key]);
+                                        replacestring = now.ToString(options[key]);
                                         executed = true;
                                         continue;
 
@@ -1409,12 +1409,12 @@ namespace CALLATIA.ClipGenerator.Engine
                             break;
 
                         case "RANDOM":
-                            foreach (var key2 in M2.Keys)
+                            foreach (var key in options.Keys)
                             {
-                                switch (key2)
+                                switch (key)
                                 {
                                     case "execute":
-                                        if (M2[key2].ToLower() == "onchannelchangeonly" && channel != null && !channel.RenderResult.HasContentChanged)
+                                        if (options[key].ToLower() == "onchannelchangeonly" && channel != null && !channel.RenderResult.HasContentChanged)
                                         {
                                             htmlReplace = false;
                                             continue;
@@ -1442,12 +1442,12 @@ namespace CALLATIA.ClipGenerator.Engine
                             bool lowercase = Convert.ToBoolean(false);
                             bool removeBrackets = false;
                             bool removeExtension = false;
-                            foreach (var key3 in M2.Keys)
+                            foreach (var key in options.Keys)
                             {
-                                switch (key3)
+                                switch (key)
                                 {
                                     case "execute":
-                                        if (M2[key3].ToLower() == "onchannelchangeonly" && !channel.RenderResult.HasContentChanged)
+                                        if (options[key].ToLower() == "onchannelchangeonly" && !channel.RenderResult.HasContentChanged)
                                         {
                                             htmlReplace = false;
                                             continue;
@@ -1520,12 +1520,12 @@ namespace CALLATIA.ClipGenerator.Engine
                                 break;
 
                             var handled = false;
-                            foreach (var key4 in M2.Keys)
+                            foreach (var key in options.Keys)
                             {
-                                switch (key4)
+                                switch (key)
                                 {
                                     case "execute":
-                                        if (M2[key4].ToLower() == "onchannelchangeonly" && !channel.RenderResult.HasContentChanged)
+                                        if (options[key].ToLower() == "onchannelchangeonly" && !channel.RenderResult.HasContentChanged)
                                         {
                                             htmlReplace = false;
                                             continue;
@@ -1533,13 +1533,13 @@ namespace CALLATIA.ClipGenerator.Engine
                                         continue;
 
                                     case "ignorelevels":
-                                        replacestring = Regex.Replace(channel.TreePath, @"^(\/?)" + String.Concat(Enumerable.Repeat(@"[^\/]+?\/", Convert.ToInt32(M2["ignorelevels"]))) + "(.*)$", "$1$2");
+                                        replacestring = Regex.Replace(channel.TreePath, @"^(\/?)" + String.Concat(Enumerable.Repeat(@"[^\/]+?\/", Convert.ToInt32(options["ignorelevels"]))) + "(.*)$", "$1$2");
                                         handled = true;
                                         continue;
 
                                     case "format":
                                         replacestring = (!(replacestring != string.Empty)) ? channel.TreePath : replacestring;
-                                        replacestring = ((M2["format"] != "/") ? Regex.Replace(replacestring.Trim('\\', '/'), "[\\/]", M2["format"]) : Regex.Replace(replacestring, "[\\/]", "/"));
+                                        replacestring = ((options["format"] != "/") ? Regex.Replace(replacestring.Trim('\\', '/'), "[\\/]", options["format"]) : Regex.Replace(replacestring, "[\\/]", "/"));
                                         handled = true;
                                         continue;
 
@@ -1655,16 +1655,16 @@ namespace CALLATIA.ClipGenerator.Engine
                 }
                 while (match.Success)
                 {
-                    var _fullName = match.Groups[1].ToString();
-                    if (_fullName.StringStartsWith(new string[] { "/" }, StringComparison.OrdinalIgnoreCase) ||
-                        _fullName.StringEndsWith(new string[] { "SLMRK" }, StringComparison.OrdinalIgnoreCase) ||
-                       _fullName.StringEquals(new string[] { "MULTITEMPLATEPART", "SLOTSTART", "SLOTEND", "VSLOTSTART", "VSLOTEND", "REGIONSTART", "REGIONEND" }, StringComparison.OrdinalIgnoreCase))
+                    var fullName = match.Groups[1].ToString();
+                    if (fullName.StringStartsWith(new string[] { "/" }, StringComparison.OrdinalIgnoreCase) ||
+                        fullName.StringEndsWith(new string[] { "SLMRK" }, StringComparison.OrdinalIgnoreCase) ||
+                       fullName.StringEquals(new string[] { "MULTITEMPLATEPART", "SLOTSTART", "SLOTEND", "VSLOTSTART", "VSLOTEND", "REGIONSTART", "REGIONEND" }, StringComparison.OrdinalIgnoreCase))
                     {
                         match = match.NextMatch();
                     }
                     else
                     {
-                        if (_fullName.Equals("CHANNEL", StringComparison.OrdinalIgnoreCase))
+                        if (fullName.Equals("CHANNEL", StringComparison.OrdinalIgnoreCase))
                         {
                             if (channel is not null && channel.HasSubchannelSlots == false)
                             {
@@ -1674,21 +1674,21 @@ namespace CALLATIA.ClipGenerator.Engine
                         }
                         Int32 slot = forcedSlotNr > -1 ? forcedSlotNr : Convert.ToInt32(match.Groups[2].ToString());
                         ++matchCount;
-                        var _varname = _fullName.Replace("EVAR-", "");
-                        if (!variables.Contains(_varname))
+                        var variableName = fullName.Replace("EVAR-", "");
+                        if (!variables.Contains(variableName))
                         {
-                            variables.Add(_varname);
+                            variables.Add(variableName);
                         }
-                        variablesPerSlot.TryGetValue(slot, out var _vps);
-                        if (null == _vps)
+                        variablesPerSlot.TryGetValue(slot, out var slotVariables);
+                        if (null == slotVariables)
                         {
-                            variablesPerSlot.TryAdd(slot, new List<string> { _varname });
+                            variablesPerSlot.TryAdd(slot, new List<string> { variableName });
                         }
                         else
                         {
-                            if (!_vps.Contains(_varname))
+                            if (!slotVariables.Contains(variableName))
                             {
-                                _vps.Add(_varname);
+                                slotVariables.Add(variableName);
                             }
                         }
                         match = match.NextMatch();
