@@ -110,7 +110,6 @@ namespace CALLATIA.ClipGenerator.Engine
                     string replacement = replaceString;
                     List<string> replaceList = (replacestringList == null ? new List<string>() : new List<string>(replacestringList));
                     var isTrimPerformed = false;
-                    var variableString = m.Groups[0].Value;
                     var macroString = m.Groups[2].Value;
                     var macroAry = macroString.Split(Convert.ToChar(macroMarker), StringSplitOptions.RemoveEmptyEntries);
 
@@ -255,8 +254,7 @@ namespace CALLATIA.ClipGenerator.Engine
                         {
                             lang = @"en-GB";
                         }
-                        var dictCache = AppSettingsCache.GetDictionaryAsync<string, string, string>("dictLangUserDefined").GetAwaiter();
-                        var dictLangUserDefined = dictCache.GetResult();
+                        var dictLangUserDefined = AppSettingsCache.GetDictionaryAsync<string, string, string>("dictLangUserDefined").GetAwaiter().GetResult();
                         if (dictLangUserDefined.ContainsKey(lang) && dictLangUserDefined[lang].ContainsKey(label))
                         {
                             replaceString = dictLangUserDefined[lang][label];
@@ -303,8 +301,7 @@ namespace CALLATIA.ClipGenerator.Engine
                                     {
                                         foreach (var item in replacestringList)
                                         {
-                                            string tplLocal = tpl;
-                                            sb.AppendLine(Replace("VAR", -1, item, tplLocal, false, outputEncoding, ci, slotObjectTypeID, null, null, null));
+                                            sb.AppendLine(Replace("VAR", -1, item, tpl, false, outputEncoding, ci, slotObjectTypeID, null, null, null));
                                         }
                                         replaceString = sb.ToString();
                                     }
@@ -375,8 +372,7 @@ namespace CALLATIA.ClipGenerator.Engine
                 /* $FORMAT */
                 case "FORMAT":
                     {
-                        var parameter = replaceString;
-                        if (string.IsNullOrEmpty(parameter))
+                        if (string.IsNullOrEmpty(replaceString))
                             break;
 
                         string defaultCulture = "de-DE";
@@ -406,14 +402,13 @@ namespace CALLATIA.ClipGenerator.Engine
                             case "BITLY":
                                 try
                                 {
-                                    var iDictFuture = AppSettingsCache.GetDictionaryAsync<string, int>("interfaceIdByName");
-                                    var iDict = iDictFuture.GetAwaiter().GetResult();
-                                    if (!iDict.ContainsKey("Bitly"))
+                                    var interfaceIdByName = AppSettingsCache.GetDictionaryAsync<string, int>("interfaceIdByName").GetAwaiter().GetResult();
+                                    if (!interfaceIdByName.ContainsKey("Bitly"))
                                     {
                                         throw new Exception($"Interface not configured for Customer {AppSettingsCache.Get<string>("customerName")}");
                                     }
-                                    var dsFuture = AppSettingsCache.GetDictionaryAsync<string, string, string, CALLATIA.Structure.Shared.Data.DataSourceConfiguration>("dataSources");
-                                    var accessToken = dsFuture.GetAwaiter().GetResult()[Convert.ToString(iDict["Bitly"])]["Bitly"]["Bitly"].SpecificProperties["accessToken"];
+                                    var dataSources = AppSettingsCache.GetDictionaryAsync<string, string, string, CALLATIA.Structure.Shared.Data.DataSourceConfiguration>("dataSources").GetAwaiter().GetResult();
+                                    var accessToken = dataSources[Convert.ToString(interfaceIdByName["Bitly"])]["Bitly"]["Bitly"].SpecificProperties["accessToken"];
                                     try
                                     {
                                         replaceString = Bitly.shortenUrl(replaceString, accessToken);
@@ -432,7 +427,7 @@ namespace CALLATIA.ClipGenerator.Engine
                             case "*":
                                 try
                                 {
-                                    var stars = String.Empty; ;
+                                    var stars = String.Empty;
                                     double doubleValue = Convert.ToDouble(replaceString, cultureInfo);
                                     int repeats = (int)Math.Round(doubleValue);
                                     for (int i = repeats; i >= 1; i--)
@@ -462,7 +457,7 @@ namespace CALLATIA.ClipGenerator.Engine
                                         Match m = Regex.Match(format, "^{0:T(\\d+)");
                                         if (m.Success)
                                         {
-                                            switch (Convert.ToString(m.Groups[1].Value))
+                                            switch (m.Groups[1].Value)
                                             {
                                                 case "1":
                                                     replaceString = amount.ToString("c", ci.NumberFormat);
@@ -548,8 +543,7 @@ namespace CALLATIA.ClipGenerator.Engine
                                                 {
                                                     if (calcMatch.Groups[3].Value.ToLower() == "label" && calcMatch.Groups[4].Success)
                                                     {
-                                                        var dictCache = AppSettingsCache.GetDictionaryAsync<string, string, string>("dictLang").GetAwaiter();
-                                                        IDictionary<string, Dictionary<string, string>> dictLang = dictCache.GetResult();
+                                                        IDictionary<string, Dictionary<string, string>> dictLang = AppSettingsCache.GetDictionaryAsync<string, string, string>("dictLang").GetAwaiter().GetResult();
                                                         string lang = calcMatch.Groups[4].Value;
                                                         if (timeValue == "weeks")
                                                         {
@@ -708,11 +702,9 @@ namespace CALLATIA.ClipGenerator.Engine
                             default:
                                 if (Regex.IsMatch(comparison, @"[><]"))
                                 {
-                                    var numValue1 = value;
                                     var cultureInfo = value.Contains(".") ? new CultureInfo("en-US") : new CultureInfo("de-DE");
-                                    var numValue2 = comparisonValue;
-                                    double numValue1Dbl = Convert.ToDouble(numValue1, cultureInfo);
-                                    double numValue2Dbl = Convert.ToDouble(numValue2, numValue2.Contains(".") ? new CultureInfo("en-US") : new CultureInfo("de-DE"));
+                                    double numValue1Dbl = Convert.ToDouble(value, cultureInfo);
+                                    double numValue2Dbl = Convert.ToDouble(comparisonValue, comparisonValue.Contains(".") ? new CultureInfo("en-US") : new CultureInfo("de-DE"));
                                     switch (comparison)
                                     {
                                         case "<":
@@ -884,7 +876,6 @@ namespace CALLATIA.ClipGenerator.Engine
         public string RemoveRegionTags(IChannel channel, string templateContent)
         {
             bool isChannelAggregated = channel.ChildAggregationMode > 0;
-            var matchCount = 0;
             return Regex.Replace(templateContent, "(?:<!-- *)?__(REMOVE|REGION)START(?:\\:\\d+)?§?([^_]*)__(?: *-->)?(.*?)(?:<!-- *)?__(?:REMOVE|REGION)END(?::\\d+)?__(?: *-->)?",
                 match =>
                 {
@@ -893,8 +884,6 @@ namespace CALLATIA.ClipGenerator.Engine
                     string regionType = match.Groups[1].ToString().ToUpper();
                     string regionInfo = match.Groups[2].ToString();
                     string regionContent = match.Groups[3].ToString();
-
-                    ++matchCount;
 
                     // REGION:
                     if (regionType == "REGION")
@@ -1070,7 +1059,6 @@ namespace CALLATIA.ClipGenerator.Engine
         {
             var regPattern = @"__CALLATIA-REF(?:\:\d+)?(?:[\§\$](OBJ)\|(CHANNEL)[\§\$](ID|PROPERTY)\|([\dA-Z]+?)(?:[\§\$]([\w-]+?)(?:\|(\w+))?)?)?__";
             Regex reg = new Regex(regPattern, RegexOptions.IgnoreCase | RegexOptions.Singleline);
-            var delimiters = new char[] { '|' };
             string sqlGetOutputMetaCmd = null;
             string dbSchema = dataSourceRegistry.GetDbSchema();
             try
@@ -1088,7 +1076,7 @@ namespace CALLATIA.ClipGenerator.Engine
                         targetPropertyName = matchesList[i].Groups[5].Value.ToLower();
                         if (matchesList[i].Groups[6].Success)
                         {
-                            targetPropertyModifier = matchesList[i].Groups[6].Success ? matchesList[i].Groups[6].Value.ToLower() : String.Empty;
+                            targetPropertyModifier = matchesList[i].Groups[6].Value.ToLower();
                         }
                         if (targetPropertyName == "property")
                         {
@@ -1194,7 +1182,7 @@ namespace CALLATIA.ClipGenerator.Engine
                                                     {
                                                         var distributionTargetConfig = AppSettingsCache.GetDictionaryAsync<int, Dictionary<string, string>>("distributionTargets")
                                                                                                         .GetAwaiter().GetResult();
-                                                        var baseUrl = StringFx.Coalesce(distributionTargetConfig.ContainsKey(distributionTargetId) ? Convert.ToString(distributionTargetConfig[distributionTargetId]["webBaseUrl"]) : null,
+                                                        var baseUrl = StringFx.Coalesce(distributionTargetConfig.ContainsKey(distributionTargetId) ? distributionTargetConfig[distributionTargetId]["webBaseUrl"] : null,
                                                                                     AppSettingsCache.Get<string>("defaultWebBaseUrl"));
                                                         replacement = WebFx.UrlPathCombine(baseUrl, outputPath, outputName);
                                                     }
@@ -1439,7 +1427,7 @@ namespace CALLATIA.ClipGenerator.Engine
                             if (channel == null)
                                 break;
 
-                            bool lowercase = Convert.ToBoolean(false);
+                            bool lowercase = false;
                             bool removeBrackets = false;
                             bool removeExtension = false;
                             foreach (var key in options.Keys)
@@ -1538,7 +1526,7 @@ namespace CALLATIA.ClipGenerator.Engine
                                         continue;
 
                                     case "format":
-                                        replacestring = (!(replacestring != string.Empty)) ? channel.TreePath : replacestring;
+                                        replacestring = (replacestring == string.Empty) ? channel.TreePath : replacestring;
                                         replacestring = ((options["format"] != "/") ? Regex.Replace(replacestring.Trim('\\', '/'), "[\\/]", options["format"]) : Regex.Replace(replacestring, "[\\/]", "/"));
                                         handled = true;
                                         continue;
@@ -1620,12 +1608,12 @@ namespace CALLATIA.ClipGenerator.Engine
                     }
                     else
                     {
-                        return content = HtmlEntity.Entitize(WebUtility.HtmlDecode(content));
+                        return HtmlEntity.Entitize(WebUtility.HtmlDecode(content));
                     }
                 }
                 else
                 {
-                    return content = HtmlEntity.Entitize(WebUtility.HtmlDecode(content));
+                    return HtmlEntity.Entitize(WebUtility.HtmlDecode(content));
                 }
             }
             return content;
@@ -1645,7 +1633,6 @@ namespace CALLATIA.ClipGenerator.Engine
 
             Regex reg = new Regex("__([^_][a-zA-Z0-9_\\-\\|]+?):(" + (forcedSlotNr > -1 ? forcedSlotNr.ToString() : @"\d+") + ")(.*?)__", RegexOptions.Singleline);
             var match = reg.Match(content);
-            var matchCount = 0;
             try
             {
                 // Alle Vorkommen der Variablen
@@ -1673,7 +1660,6 @@ namespace CALLATIA.ClipGenerator.Engine
                             }
                         }
                         Int32 slot = forcedSlotNr > -1 ? forcedSlotNr : Convert.ToInt32(match.Groups[2].ToString());
-                        ++matchCount;
                         var variableName = fullName.Replace("EVAR-", "");
                         if (!variables.Contains(variableName))
                         {
