@@ -13,7 +13,7 @@ namespace CALLATIA.ClipGenerator.Engine.Tests
 
         private static string Replace(string template, object value, string settings = Settings)
         {
-            return Caller.Parser(settings).Replace("VAR", 1, value, template, false, 0);
+            return Caller.Parser(settings).Replace("VAR", 1, value, template, false, (int)objectType.Variable);
         }
 
         [Fact]
@@ -77,7 +77,7 @@ namespace CALLATIA.ClipGenerator.Engine.Tests
         [Fact]
         public void ReplaceCountsTheCountForm()
         {
-            Assert.Equal("ABC", Caller.Parser().Replace("VAR", -1, "abc", "--VAR$FORMAT~UPPER--", false, 0));
+            Assert.Equal("ABC", Caller.Parser().Replace("VAR", -1, "abc", "--VAR$FORMAT~UPPER--", false, (int)objectType.Variable));
         }
 
         [Fact]

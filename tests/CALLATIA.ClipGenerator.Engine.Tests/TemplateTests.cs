@@ -35,8 +35,8 @@ namespace CALLATIA.ClipGenerator.Engine.Tests
             Assert.Equal("a  b", parser.HandleFailedVariables("a __X:1__ b", failedVarsCatchMode.catchAndRemove));
             Assert.Equal("a __X:1__ b", parser.HandleFailedVariables("a __X:1__ b", (failedVarsCatchMode)2));
 
-            Assert.Equal("a none b", parser.ReplaceFailedVariable("X", "X", 1, "", "a __X:1§ISEMPTY|none__ b", false, 0));
-            Assert.Equal("a  b", parser.ReplaceFailedVariable("X", "X", 1, "", "a __X:1__ b", false, 0));
+            Assert.Equal("a none b", parser.ReplaceFailedVariable("X", "X", 1, "", "a __X:1§ISEMPTY|none__ b", false, (int)objectType.Variable));
+            Assert.Equal("a  b", parser.ReplaceFailedVariable("X", "X", 1, "", "a __X:1__ b", false, (int)objectType.Variable));
             Assert.Equal("__XY:1__ none __YZ:2__", parser.ReplaceFailedVariables("__XY:1__ __XY:1§ISEMPTY|none__ __YZ:2__", null, true));
 
             var result = parser.RemoveFailedSlots("__SLMRK:1__a __XY:1__ __/SLMRK:1____SLMRK:2__b __XY:2__ __/SLMRK:2____SLMRK:3__c__/SLMRK:3__");
