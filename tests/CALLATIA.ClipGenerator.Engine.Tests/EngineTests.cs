@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -51,6 +52,16 @@ namespace CALLATIA.ClipGenerator.Engine.Tests
             var baseEngine = new Engine { RenderConfiguration = Caller.Configuration("__TITLE:1__"), AppSettingsCache = Caller.Parser().AppSettingsCache };
             await Caller.RenderAsync(baseEngine, clip);
             Assert.Equal(clipStatus.NoData, clip.RenderResult.Status);
+
+            await Caller.RenderAsync(Caller.Engine(new UnparsableFeedEngine(), Caller.Configuration("__TITLE:1__")), clip);
+            Assert.Equal(clipStatus.NoData, clip.RenderResult.Status);
+        }
+
+        private class UnparsableFeedEngine : ItemsEngine
+        {
+            public UnparsableFeedEngine() : base(Caller.Items("A"), "https://feed.example/items") { }
+
+            public override Task<clipStatus> ParseDataFeedAsync(int numResults) => throw new FormatException("The feed is no list of items");
         }
 
         [Fact]

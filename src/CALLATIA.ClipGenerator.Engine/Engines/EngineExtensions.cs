@@ -128,6 +128,7 @@ namespace CALLATIA.ClipGenerator.Engine
             catch (Exception e)
                 {
                 Log.Error(e, "Error in {Class}::{Method}", MethodBase.GetCurrentMethod().DeclaringType.Name, MethodBase.GetCurrentMethod().Name);
+                engine.Clip.RenderResult.Status = clipStatus.NoData;
                 }
             return engine.Clip.RenderResult;
             }
