@@ -1551,7 +1551,7 @@ namespace CALLATIA.ClipGenerator.Engine
                     }
                     if (htmlReplace)
                     {
-                        content = Regex.Replace(content, "__" + variable + "([^_]*?)__", replacestring, RegexOptions.IgnoreCase);
+                        content = Regex.Replace(content, "__" + variable + "([^_]*?)__", StringFx.RegexEscapeReplacement(replacestring), RegexOptions.IgnoreCase);
                     }
                 }
             }

@@ -71,7 +71,7 @@ namespace CALLATIA.ClipGenerator.Engine.Tests
         [Theory]
         [InlineData("__CNAME__.html", "News-Sports-(Daily).html")]
         [InlineData("__CNAME§lowercase§removebrackets__", "news-sports-daily")]
-        [InlineData("__ONAME__ __OPATH__ __PPATH__ __RPATH__", "index.html news/sports news /")]
+        [InlineData("__ONAME__ __OPATH__ __PPATH__ __RPATH__", "index.html news/$1-deals news /")]
         [InlineData("__ONAME§removeextension__", "index")]
         [InlineData("__PATH__ __DISTRIBUTIONSETID__", "/root/News/sports/ 7")]
         [InlineData("__PATH§ignorelevels=1§format=/__", "/News/sports/")]
@@ -83,7 +83,7 @@ namespace CALLATIA.ClipGenerator.Engine.Tests
         {
             var channel = new Channel
             {
-                ChannelName = "News &amp; Sports (Daily)", OutputName = "index.html", OutputPath = "news/sports", ParentChannelOutputPath = "news",
+                ChannelName = "News &amp; Sports (Daily)", OutputName = "index.html", OutputPath = "news/$1-deals", ParentChannelOutputPath = "news",
                 RootChannelOutputPath = "/", TreePath = "/root/News/sports/", RenderResult = { HasContentChanged = false }
             };
             Assert.Equal(expected, parser.ReplaceVariablesInOutputNameAndPath(channel, content, 7));
